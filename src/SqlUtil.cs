@@ -722,7 +722,7 @@ namespace SOLVEREN
                 // query parameters
                 contentDBCommand.Parameters.Add("@FileId", SqlDbType.UniqueIdentifier).Value = file.Id;
                 if (version == null || version.level != 0)
-                  contentDBCommand.Parameters.Add("@Level", SqlDbType.TinyInt).Value = file.level;
+                  contentDBCommand.Parameters.Add("@Level", SqlDbType.TinyInt).Value = (version == null) ? file.level : version.level;
                 else
                   contentDBCommand.Parameters.Add("@Version", SqlDbType.Int).Value = version.uiVersion;
 

@@ -1,0 +1,1 @@
+<html><body>Welcome to the home site</body></html>
