@@ -91,9 +91,8 @@ namespace SOLVEREN
             if (rootWebId == Guid.Empty)
               throw new InvalidTargetException(rootUrl);
             // The recursive CTE starts at the target web and adds every descendant web through
-            // ParentWebId, so subsites at any depth are counted. The count also excludes rows with
-            // DocFlags bit 0x800, which the listing queries do not filter. The count and the
-            // listed files can therefore differ.
+            // ParentWebId, so subsites at any depth are counted. It counts the files that the
+            // listing queries enqueue.
             using (SqlCommand contentDBCommand = new SqlCommand(
               (modifiedSince == null) ?
 @"WITH wbs(Id) AS
@@ -105,7 +104,7 @@ namespace SOLVEREN
                                            AND wbs.Id = w.ParentWebId)
                                        SELECT COUNT(*) cnt
                                        FROM wbs
-                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0" :
+                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0" :
 @"WITH wbs(Id) AS
                                          (SELECT @WebId AS Id
                                          UNION ALL
@@ -115,7 +114,7 @@ namespace SOLVEREN
                                            AND wbs.Id = w.ParentWebId)
                                        SELECT COUNT(*) cnt
                                        FROM wbs
-                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0 AND ad.TimeLastModified >= @ModifiedSince",
+                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND ad.TimeLastModified >= @ModifiedSince",
               contentDBConnection, transaction))
             {
               contentDBCommand.CommandTimeout = SqlCommandTimeout;
@@ -533,6 +532,9 @@ namespace SOLVEREN
                           (data.IsDBNull(iSetupPath) ? string.Empty : data.GetString(iSetupPath)),
                           (data.IsDBNull(iModifiedBy) ? string.Empty : data.GetString(iModifiedBy)));
 
+                        foreach (FileVersionMetadataSql version in versions)
+                          if (version.modifiedBy == null)
+                            version.modifiedBy = f.modifiedBy;
                         f.Versions = versions;
 
                         Logger.LogDbgToFile("File from DB to enq: " + f.name + (versions != null ? string.Format(", versions: {0}", versions.Count) : ""));
@@ -544,8 +546,8 @@ namespace SOLVEREN
                       else
                       {
                         // versions is never null here, because the block above always creates a
-                        // list together with f. The version's editor falls back to the file's
-                        // modifiedBy when no matching AllUserData row exists.
+                        // list together with f. A version with no matching AllUserData row gets
+                        // the file's modifiedBy when the file's current row fills f.
                         versions.Add(new FileVersionMetadataSql(
                           f,
                           (data.IsDBNull(iUIVersion) ? 0 : data.GetInt32(iUIVersion)),
