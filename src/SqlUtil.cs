@@ -1183,9 +1183,6 @@ namespace SOLVEREN
         throw new SHPAdminObjectsInaccessibleException("SharePoint object is null");
       }
 
-      // The structure stats only count. Nothing is written to this stream.
-      MemoryStream outStream = new MemoryStream(1024 * 4);
-
       SPWebServiceCollection webServices = new SPWebServiceCollection(SPFarm.Local);
 
       // web services
