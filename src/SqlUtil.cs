@@ -1017,40 +1017,40 @@ namespace SOLVEREN
                         try
                         {
                           contentDBConnection.Open();
-                          using (var transaction2 = TransactionWithLog.InitTransaction(contentDBConnection, IsolationLevel.ReadCommitted))
+                          using (var contentTransaction = TransactionWithLog.InitTransaction(contentDBConnection, IsolationLevel.ReadCommitted))
                           {
                           // Webs of the site
                           using (SqlCommand contentDBCommand = new SqlCommand(
                             @"SELECT Id, Title, FullUrl FROM Webs WHERE SiteId = @SiteId ORDER BY FullUrl",
-                            contentDBConnection, transaction2))
+                            contentDBConnection, contentTransaction))
                           {
                             contentDBCommand.CommandTimeout = SqlCommandTimeout;
 
                             // query parameters
                             contentDBCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = data.GetGuid(iId);
 
-                            using (var data2 = ExecuteCommand(contentDBCommand, CommandBehavior.Default))
+                            using (var webData = ExecuteCommand(contentDBCommand, CommandBehavior.Default))
                             {
-                              int iId2 = data2.GetOrdinal("Id");
-                              int iTitle = data2.GetOrdinal("Title");
-                              int iFullUrl = data2.GetOrdinal("FullUrl");
-                              while (data2.Read())
+                              int iWebId = webData.GetOrdinal("Id");
+                              int iTitle = webData.GetOrdinal("Title");
+                              int iFullUrl = webData.GetOrdinal("FullUrl");
+                              while (webData.Read())
                               {
                                 // Webs with a null Id, Title or FullUrl are skipped without a
                                 // stream entry. processedWebs counts only the webs that were
                                 // written or displayed.
-                                if (!data2.IsDBNull(iId2) && !data2.IsDBNull(iTitle) && !data2.IsDBNull(iFullUrl))
+                                if (!webData.IsDBNull(iWebId) && !webData.IsDBNull(iTitle) && !webData.IsDBNull(iFullUrl))
                                 {
-                                  string url2 = (responseUri + data2.GetString(iFullUrl)).TrimEnd(new char[] { '/' });
+                                  string webUrl = (responseUri + webData.GetString(iFullUrl)).TrimEnd(new char[] { '/' });
                                   if (displayOnly)
-                                    Console.Out.WriteLine("    Web: {0}, [{1}]", data2.GetString(iTitle), url2);
+                                    Console.Out.WriteLine("    Web: {0}, [{1}]", webData.GetString(iTitle), webUrl);
                                   else
                                     WriteStructureEntry(
                                       binWriter,
                                       2,
-                                      data2.GetGuid(iId2),
-                                      data2.GetString(iTitle),
-                                      url2);
+                                      webData.GetGuid(iWebId),
+                                      webData.GetString(iTitle),
+                                      webUrl);
                                   processedWebs++;
                                 }
                               }
